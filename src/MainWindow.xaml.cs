@@ -695,9 +695,7 @@ namespace Daldaren
                                 dt = new DateTime(Convert.ToInt32(lineD[2]), Convert.ToInt32(lineD[1]), Convert.ToInt32(lineD[0]), Convert.ToInt32(lineT[0]), Convert.ToInt32(lineT[1]), Convert.ToInt32(lineT[2]));
                                 if (lineT.Length > 3)
                                 {
-                                    // AddMilliseconds returns a new DateTime and its result is
-                                    // discarded here, so dt does not change on this line.
-                                    dt.AddMilliseconds(Convert.ToInt32(lineT[3]));
+                                    dt = dt.AddMilliseconds(Convert.ToInt32(lineT[3]));
                                 }
                             }
                             catch (ArgumentOutOfRangeException)
@@ -709,7 +707,7 @@ namespace Daldaren
                             // the counter restarts at 0.
                             if (dtPrev == dt)
                             {
-                                dt.AddMilliseconds(nCounter++);
+                                dt = dt.AddMilliseconds(nCounter++);
                             }
                             else
                             {
@@ -770,7 +768,7 @@ namespace Daldaren
                 // A path ending in "0" is taken to be the refresh copy made by the periodic timer,
                 // so the trailing "0" is dropped. That way the next refresh copies the live file
                 // again rather than the copy.
-                m_sFileLog = sFile.IndexOf("0") == sFile.Length - 1 ? sFile.Substring(0, sFile.Length - 1) : sFile;
+                m_sFileLog = sFile.LastIndexOf("0") == sFile.Length - 1 ? sFile.Substring(0, sFile.Length - 1) : sFile;
                 m_nTypeFile = nTypeFile;
                 sr.Close();
             }
@@ -1237,6 +1235,7 @@ namespace Daldaren
         }
         private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
         {
+            DrawChart();
         }
         private void buttonBuild_Click(object sender, RoutedEventArgs e)
         {
@@ -1536,9 +1535,8 @@ namespace Daldaren
             else if (textBoxEdited == textBoxTimeWindow)
             {
                 textBoxTimeWindow.Text = GetValidNumericalInput(textBoxTimeWindow.Text);
-                // Convert throws on an empty box here, since GetValidNumericalInput passes ""
-                // through.
-                if (Convert.ToInt32(textBoxTimeWindow.Text) < 1)
+                // An empty box, which GetValidNumericalInput passes through, counts as below 1.
+                if (textBoxTimeWindow.Text == "" || Convert.ToInt32(textBoxTimeWindow.Text) < 1)
                 {
                     textBoxTimeWindow.Text = "1";
                 }
@@ -1584,9 +1582,7 @@ namespace Daldaren
                                 }
                                 listV = m_mapRegToVal[pair.Key];
                                 listT = m_mapRegToTime[pair.Key];
-                                // The short record index overflows after 32767 records, so a
-                                // longer series never reaches its end.
-                                for (short iRec = 0; iRec < listV.Count && iRec < listT.Count; iRec++)
+                                for (int iRec = 0; iRec < listV.Count && iRec < listT.Count; iRec++)
                                 {
                                     if (listT[iRec] < dtStart || listT[iRec] > dtEnd)
                                     {
@@ -1716,6 +1712,7 @@ namespace Daldaren
 
         private void checkBoxTrace_Checked(object sender, RoutedEventArgs e)
         {
+            UpdatePeriodInfo();
             labelTimeWindow.Visibility = textBoxTimeWindow.Visibility = checkBoxTrace.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
             // Turning Trace on replaces a period of 0 with 10 seconds, so live refresh has a
             // working interval.
@@ -1726,6 +1723,7 @@ namespace Daldaren
 
         private void checkBoxTrace_Unchecked(object sender, RoutedEventArgs e)
         {
+            UpdatePeriodInfo();
             labelTimeWindow.Visibility = textBoxTimeWindow.Visibility = checkBoxTrace.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
             datePickerStart.IsEnabled = datePickerEnd.IsEnabled = timePickerStart.IsEnabled = timePickerEnd.IsEnabled = buttonBuild.IsEnabled = (checkBoxTrace.IsChecked == false || textBoxPeriodic.Text == "0");
             textBoxTimeWindow.IsEnabled = checkBoxTrace.IsChecked == true && textBoxPeriodic.Text != "0";
