@@ -678,7 +678,7 @@ namespace Daldaren
                             // The raw text is cast to UInt16 or Int16 depending on the register's
                             // Signed flag, so "65535" becomes -1 when signed. An empty cell counts
                             // as 0.
-                            iVal = lineTab[nHeader] == "" ? 0 : (!bSigned ? (UInt16)Convert.ToInt32(lineTab[nHeader]) : Convert.ToInt16(lineTab[nHeader]));
+                            iVal = lineTab[nHeader] == "" ? 0 : (!bSigned ? (UInt16)Convert.ToInt32(lineTab[nHeader]) : (Int16)Convert.ToInt32(lineTab[nHeader]));
                             if (!bEnabled)
                             {
                                 continue;
