@@ -275,7 +275,7 @@ namespace Daldaren
                         // Visibility is decided when the setup loads. Enabled charts are shown
                         // until the count exceeds what fits in the graph height, and later ones
                         // start hidden.
-                        if (n <= GetMaxChartVisible())
+                        if (n < GetMaxChartVisible())
                         {
                             SetupChart.m_arChartsVisible.Add(1);
                             n++;
@@ -375,10 +375,9 @@ namespace Daldaren
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "Enabled")
                         {
-                            // This ContainsKey test uses the bare register number while Add uses
-                            // the combined key, so the two can disagree. The assignment on the
-                            // next line then sets the value for the combined key either way.
-                            if (!SetupChart.m_mapRegToEnabled.ContainsKey(iReg))
+                            // A register listed under several charts keeps the values of its last
+                            // listing.
+                            if (!SetupChart.m_mapRegToEnabled.ContainsKey(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)))
                             {
                                 SetupChart.m_mapRegToEnabled.Add(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask), true);
                             }
@@ -386,7 +385,7 @@ namespace Daldaren
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "Signed")
                         {
-                            if (!SetupChart.m_mapRegToSigned.ContainsKey(iReg))
+                            if (!SetupChart.m_mapRegToSigned.ContainsKey(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)))
                             {
                                 SetupChart.m_mapRegToSigned.Add(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask), true);
                             }
@@ -394,7 +393,7 @@ namespace Daldaren
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "ScaleFactor")
                         {
-                            if (!SetupChart.m_mapRegToScaleFactor.ContainsKey(iReg))
+                            if (!SetupChart.m_mapRegToScaleFactor.ContainsKey(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)))
                             {
                                 SetupChart.m_mapRegToScaleFactor.Add(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask), Convert.ToDouble(nodeReg.Attributes[iAttr].Value));
                             }
@@ -402,7 +401,7 @@ namespace Daldaren
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "Offset")
                         {
-                            if (!SetupChart.m_mapRegToOffset.ContainsKey(iReg))
+                            if (!SetupChart.m_mapRegToOffset.ContainsKey(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)))
                             {
                                 SetupChart.m_mapRegToOffset.Add(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask), Convert.ToDouble(nodeReg.Attributes[iAttr].Value));
                             }
@@ -410,7 +409,7 @@ namespace Daldaren
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "MIN")
                         {
-                            if (!SetupChart.m_mapRegToMIN.ContainsKey(iReg))
+                            if (!SetupChart.m_mapRegToMIN.ContainsKey(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)))
                             {
                                 SetupChart.m_mapRegToMIN.Add(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask), Convert.ToInt32(nodeReg.Attributes[iAttr].Value));
                             }
@@ -418,7 +417,7 @@ namespace Daldaren
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "MAX")
                         {
-                            if (!SetupChart.m_mapRegToMAX.ContainsKey(iReg))
+                            if (!SetupChart.m_mapRegToMAX.ContainsKey(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)))
                             {
                                 SetupChart.m_mapRegToMAX.Add(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask), Convert.ToInt32(nodeReg.Attributes[iAttr].Value));
                             }
@@ -426,17 +425,15 @@ namespace Daldaren
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "ColorR")
                         {
-                            // Register colors use Add with no duplicate check, so two Register
-                            // nodes with the same key throw here.
-                            SetupChart.m_mapRegToColoR.Add(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask), Convert.ToByte(nodeReg.Attributes[iAttr].Value));
+                            SetupChart.m_mapRegToColoR[SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)] = Convert.ToByte(nodeReg.Attributes[iAttr].Value);
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "ColorG")
                         {
-                            SetupChart.m_mapRegToColoG.Add(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask), Convert.ToByte(nodeReg.Attributes[iAttr].Value));
+                            SetupChart.m_mapRegToColoG[SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)] = Convert.ToByte(nodeReg.Attributes[iAttr].Value);
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "ColorB")
                         {
-                            SetupChart.m_mapRegToColoB.Add(SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask), Convert.ToByte(nodeReg.Attributes[iAttr].Value));
+                            SetupChart.m_mapRegToColoB[SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)] = Convert.ToByte(nodeReg.Attributes[iAttr].Value);
                         }
                     }
                 }
