@@ -213,7 +213,7 @@ namespace Daldaren
                     m_timerPeriod.IsEnabled = true;
                     return;
                 }
-                catch (FileNotFoundException)
+                catch (IOException)
                 {
                     m_timerPeriod.IsEnabled = true;
                     return;
@@ -558,7 +558,7 @@ namespace Daldaren
             m_mapRegToTime = new Dictionary<uint, List<DateTime>>();
             try
             {
-                StreamReader sr = File.OpenText(sFile);
+                using StreamReader sr = File.OpenText(sFile);
                 char[] tabDelim = new char[] { '\t' };
                 char[] spaceDelim = new char[] { ' ' };
                 char[] slashDelim = new char[] { '/' };
