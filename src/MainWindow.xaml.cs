@@ -164,11 +164,12 @@ namespace Daldaren
             int iSecCount = 0;
             try
             {
-                // The time window is in minutes. Text that cannot be parsed leaves a zero-length
-                // window.
-                iSecCount = Convert.ToInt32(textBoxTimeWindow.Text) * 60;
+                // The time window is in minutes. Text that cannot be parsed, or a window too long to
+                // count in seconds, leaves a zero-length window.
+                iSecCount = checked(Convert.ToInt32(textBoxTimeWindow.Text) * 60);
             }
             catch (FormatException) { }
+            catch (OverflowException) { }
             int iHours = iSecCount / 3600;
             int iMinute = (iSecCount % 3600) / 60;
             int iSec = (iSecCount % 3600) % 60;
@@ -801,6 +802,7 @@ namespace Daldaren
                 nSec = Convert.ToUInt16(textBoxPeriodic.Text);
             }
             catch (FormatException) { }
+            catch (OverflowException) { nSec = -1; }
             if (nSec < 0 || nSec > 36000)
             {
                 nSec = 600;
@@ -1527,13 +1529,17 @@ namespace Daldaren
                         m_timerPeriod.Interval = TimeSpan.FromSeconds(Convert.ToInt32(textBoxPeriodic.Text));
                     }
                     catch (System.FormatException) { }
+                    catch (System.OverflowException) { }
+                    catch (System.ArgumentOutOfRangeException) { }
                 }
             }
             else if (textBoxEdited == textBoxTimeWindow)
             {
                 textBoxTimeWindow.Text = GetValidNumericalInput(textBoxTimeWindow.Text);
-                // An empty box, which GetValidNumericalInput passes through, counts as below 1.
-                if (textBoxTimeWindow.Text == "" || Convert.ToInt32(textBoxTimeWindow.Text) < 1)
+                // An empty box, which GetValidNumericalInput passes through, and a number too big
+                // for an int count as below 1.
+                int nTimeWindow = 0;
+                if (!int.TryParse(textBoxTimeWindow.Text, out nTimeWindow) || nTimeWindow < 1)
                 {
                     textBoxTimeWindow.Text = "1";
                 }
