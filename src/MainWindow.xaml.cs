@@ -1332,15 +1332,13 @@ namespace Daldaren
             Image image = new Image();
             image.Source = rtb;
             System.Drawing.Image imageChart = null;
-            using (MemoryStream outStream = new MemoryStream())
-            {
-                System.Windows.Media.Imaging.BitmapEncoder enc = new PngImageEncoder();
-                enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create((System.Windows.Media.Imaging.BitmapSource)image.Source));
-                enc.Save(outStream);
-                // The image is created while the stream is still open. GDI+ images read lazily
-                // from their stream, so using it after the stream is disposed can fail.
-                imageChart = System.Drawing.Image.FromStream(outStream);
-            }
+            // The stream is left open: GDI+ reads the image from it lazily until the page handler
+            // has drawn and disposed it.
+            MemoryStream outStream = new MemoryStream();
+            System.Windows.Media.Imaging.BitmapEncoder enc = new PngImageEncoder();
+            enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create((System.Windows.Media.Imaging.BitmapSource)image.Source));
+            enc.Save(outStream);
+            imageChart = System.Drawing.Image.FromStream(outStream);
             m_listGraphs.Add(imageChart);
             m_listGraphsBound.Add(bounds);
         }
@@ -1395,10 +1393,14 @@ namespace Daldaren
                 }
                 e.HasMorePages = m_nIndexPrintCharts < m_listGraphs.Count;
             }
-            // After the last page, the chart visibility saved before printing is restored and the
-            // screen is redrawn.
+            // After the last page, the captured images are disposed, the chart visibility saved
+            // before printing is restored and the screen is redrawn.
             if (!e.HasMorePages)
             {
+                foreach (System.Drawing.Image imageChart in m_listGraphs)
+                {
+                    imageChart.Dispose();
+                }
                 m_listGraphs.Clear();
                 m_listGraphsBound.Clear();
                 SetupChart.m_arChartsVisible = new ArrayList(m_arChartsVisiblePrev);
