@@ -1567,7 +1567,7 @@ namespace Daldaren
                 {
                     // Rows use ';' as the separator, so any ';' in the description is replaced by
                     // ','. Only records inside the selected date and time range are written.
-                    StreamWriter sw = File.CreateText(dlg.FileName);
+                    using StreamWriter sw = File.CreateText(dlg.FileName);
                     sw.WriteLine("CHART;REGISTER;DESCRIPTION;VALUE;TIME");
                     DateTime dtStart = new DateTime(datePickerStart.SelectedDate.Value.Year, datePickerStart.SelectedDate.Value.Month,
                         datePickerStart.SelectedDate.Value.Day, timePickerStart.Hours, timePickerStart.Minutes, timePickerStart.Seconds);
@@ -1605,8 +1605,7 @@ namespace Daldaren
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("The file could not be written:");
-                    Console.WriteLine(ex.Message);
+                    MessageBox.Show("The file could not be written: " + ex.Message);
                 }
             }
         }
@@ -1654,8 +1653,7 @@ namespace Daldaren
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("The file could not be saved:");
-                    Console.WriteLine(ex.Message);
+                    MessageBox.Show("The file could not be saved: " + ex.Message);
                 }
             }
         }
@@ -1673,12 +1671,11 @@ namespace Daldaren
             {
                 try
                 {
-                    File.Copy(m_sDirApp + "\\Config.xml", dlg.FileName);
+                    File.Copy(m_sDirApp + "\\Config.xml", dlg.FileName, true);
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("The file could not be saved:");
-                    Console.WriteLine(ex.Message);
+                    MessageBox.Show("The file could not be saved: " + ex.Message);
                 }
             }
         }
