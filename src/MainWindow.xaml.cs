@@ -768,7 +768,6 @@ namespace Daldaren
                 // again rather than the copy.
                 m_sFileLog = sFile.LastIndexOf("0") == sFile.Length - 1 ? sFile.Substring(0, sFile.Length - 1) : sFile;
                 m_nTypeFile = nTypeFile;
-                sr.Close();
             }
             catch (Exception e)
             {
@@ -1601,7 +1600,6 @@ namespace Daldaren
                             }
                         }
                     }
-                    sw.Close();
                 }
                 catch (Exception ex)
                 {
