@@ -11,13 +11,6 @@ using System.Linq;
 using System.Diagnostics;
 using System.Drawing.Printing;
 
-using BmpImageEncoder = System.Windows.Media.Imaging.BmpBitmapEncoder;
-using PngImageEncoder = System.Windows.Media.Imaging.PngBitmapEncoder;
-using JpgImageEncoder = System.Windows.Media.Imaging.JpegBitmapEncoder;
-using GifImageEncoder = System.Windows.Media.Imaging.GifBitmapEncoder;
-using TiffImageEncoder = System.Windows.Media.Imaging.TiffBitmapEncoder;
-using WmpImageEncoder = System.Windows.Media.Imaging.WmpBitmapEncoder;
-
 namespace Daldaren
 {
     /// <summary>
@@ -1334,7 +1327,7 @@ namespace Daldaren
             // The stream is left open: GDI+ reads the image from it lazily until the page handler
             // has drawn and disposed it.
             MemoryStream outStream = new MemoryStream();
-            System.Windows.Media.Imaging.BitmapEncoder enc = new PngImageEncoder();
+            System.Windows.Media.Imaging.BitmapEncoder enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
             enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create((System.Windows.Media.Imaging.BitmapSource)image.Source));
             enc.Save(outStream);
             imageChart = System.Drawing.Image.FromStream(outStream);
@@ -1425,7 +1418,7 @@ namespace Daldaren
                 image.Source = rtb;
                 using (MemoryStream outStream = new MemoryStream())
                 {
-                    System.Windows.Media.Imaging.BitmapEncoder enc = new PngImageEncoder();
+                    System.Windows.Media.Imaging.BitmapEncoder enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
                     enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create((System.Windows.Media.Imaging.BitmapSource)image.Source));
                     enc.Save(outStream);
                     imageChart = System.Drawing.Image.FromStream(outStream);
