@@ -522,7 +522,7 @@ namespace Daldaren
             m_docConfig.Save(sFile);
             return true;
         }
-        private void MenuItem_Click(object sender, RoutedEventArgs e)
+        private void menuOpenLog_Click(object sender, RoutedEventArgs e)
         {
             Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog();
             dlg.InitialDirectory = m_sDirLog;
@@ -1434,7 +1434,7 @@ namespace Daldaren
             p.X = (float)(e.PageBounds.Width / 2 - bounds.Width / 2);
             e.Graphics.DrawImage(imageChart, p);
         }
-        private void MenuItem_Click_1(object sender, RoutedEventArgs e)
+        private void menuPrint_Click(object sender, RoutedEventArgs e)
         {
             System.Windows.Controls.PrintDialog printDialog = new PrintDialog();
             bool? bResult = printDialog.ShowDialog();
@@ -1544,7 +1544,7 @@ namespace Daldaren
         {
             UpdateTextBox(textBoxTimeWindow);
         }
-        private void MenuItem_Click_2(object sender, RoutedEventArgs e)
+        private void menuExportCsv_Click(object sender, RoutedEventArgs e)
         {
             Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
             dlg.InitialDirectory = m_sDirLog;
@@ -1601,7 +1601,7 @@ namespace Daldaren
             }
         }
 
-        private void MenuItem_Click_3(object sender, RoutedEventArgs e)
+        private void menuSetupCharts_Click(object sender, RoutedEventArgs e)
         {
             // After the setup dialog closes, the shared setup is written to Config.xml and read
             // back. Reading it back reapplies the visibility limit and rebuilds the bitmask map.
