@@ -245,9 +245,9 @@ namespace Daldaren
             SetupChart.m_mapRegToOffset.Clear();
             SetupChart.m_mapRegToMIN.Clear();
             SetupChart.m_mapRegToMAX.Clear();
-            SetupChart.m_mapRegToColoR.Clear();
-            SetupChart.m_mapRegToColoG.Clear();
-            SetupChart.m_mapRegToColoB.Clear();
+            SetupChart.m_mapRegToColorR.Clear();
+            SetupChart.m_mapRegToColorG.Clear();
+            SetupChart.m_mapRegToColorB.Clear();
             SetupChart.m_mapPairAddressRegisterToBitmasks.Clear();
             m_docConfig = new XmlDocument();
             m_docConfig.XmlResolver = null;
@@ -419,15 +419,15 @@ namespace Daldaren
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "ColorR")
                         {
-                            SetupChart.m_mapRegToColoR[SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)] = Convert.ToByte(nodeReg.Attributes[iAttr].Value);
+                            SetupChart.m_mapRegToColorR[SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)] = Convert.ToByte(nodeReg.Attributes[iAttr].Value);
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "ColorG")
                         {
-                            SetupChart.m_mapRegToColoG[SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)] = Convert.ToByte(nodeReg.Attributes[iAttr].Value);
+                            SetupChart.m_mapRegToColorG[SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)] = Convert.ToByte(nodeReg.Attributes[iAttr].Value);
                         }
                         else if (nodeReg.Attributes[iAttr].Name == "ColorB")
                         {
-                            SetupChart.m_mapRegToColoB[SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)] = Convert.ToByte(nodeReg.Attributes[iAttr].Value);
+                            SetupChart.m_mapRegToColorB[SetupChart.GetKeyForRecVal(iAdd, iReg, iBitmask)] = Convert.ToByte(nodeReg.Attributes[iAttr].Value);
                         }
                     }
                 }
@@ -506,13 +506,13 @@ namespace Daldaren
                     attr = m_docConfig.CreateAttribute("ColorR");
                     // Register colors have no fallback, so every key in a chart's map needs an
                     // entry in all three color maps.
-                    attr.Value = String.Format("{0}", (byte)SetupChart.m_mapRegToColoR[pair.Key]);
+                    attr.Value = String.Format("{0}", (byte)SetupChart.m_mapRegToColorR[pair.Key]);
                     elt.Attributes.Append(attr);
                     attr = m_docConfig.CreateAttribute("ColorG");
-                    attr.Value = String.Format("{0}", (byte)SetupChart.m_mapRegToColoG[pair.Key]);
+                    attr.Value = String.Format("{0}", (byte)SetupChart.m_mapRegToColorG[pair.Key]);
                     elt.Attributes.Append(attr);
                     attr = m_docConfig.CreateAttribute("ColorB");
-                    attr.Value = String.Format("{0}", (byte)SetupChart.m_mapRegToColoB[pair.Key]);
+                    attr.Value = String.Format("{0}", (byte)SetupChart.m_mapRegToColorB[pair.Key]);
                     elt.Attributes.Append(attr);
                     attr = m_docConfig.CreateAttribute("Bitmask");
                     attr.Value = String.Format("{0}", iBitmask);
@@ -1161,9 +1161,9 @@ namespace Daldaren
                                     break;
                                 }
                                 Color color__ = new Color();
-                                color__.R = SetupChart.m_mapRegToColoR[pair.Key];
-                                color__.G = SetupChart.m_mapRegToColoG[pair.Key];
-                                color__.B = SetupChart.m_mapRegToColoB[pair.Key];
+                                color__.R = SetupChart.m_mapRegToColorR[pair.Key];
+                                color__.G = SetupChart.m_mapRegToColorG[pair.Key];
+                                color__.B = SetupChart.m_mapRegToColorB[pair.Key];
                                 color__.A = 0xff;
                                 poly.Stroke = new SolidColorBrush(color__);
                                 poly.StrokeThickness = 1;

@@ -28,9 +28,9 @@ namespace Daldaren
         public static readonly Dictionary<uint, double> m_mapRegToOffset = new Dictionary<uint, double>();
         public static readonly Dictionary<uint, int> m_mapRegToMIN = new Dictionary<uint, int>();
         public static readonly Dictionary<uint, int> m_mapRegToMAX = new Dictionary<uint, int>();
-        public static readonly Dictionary<uint, byte> m_mapRegToColoR = new Dictionary<uint, byte>();
-        public static readonly Dictionary<uint, byte> m_mapRegToColoG = new Dictionary<uint, byte>();
-        public static readonly Dictionary<uint, byte> m_mapRegToColoB = new Dictionary<uint, byte>();
+        public static readonly Dictionary<uint, byte> m_mapRegToColorR = new Dictionary<uint, byte>();
+        public static readonly Dictionary<uint, byte> m_mapRegToColorG = new Dictionary<uint, byte>();
+        public static readonly Dictionary<uint, byte> m_mapRegToColorB = new Dictionary<uint, byte>();
         public static readonly Dictionary<KeyValuePair<UInt16, UInt16>, List<UInt16>> m_mapPairAddressRegisterToBitmasks = new Dictionary<KeyValuePair<UInt16, UInt16>, List<UInt16>>();
 
         private const string RELATION_REGISTERS = "ChartRegisters";
@@ -75,7 +75,7 @@ namespace Daldaren
                         GetValue(m_mapRegToEnabled, pair.Key, false), GetValue(m_mapRegToSigned, pair.Key, false),
                         GetValue(m_mapRegToScaleFactor, pair.Key, 1.0), GetValue(m_mapRegToOffset, pair.Key, 0.0),
                         GetValue(m_mapRegToMIN, pair.Key, -100000), GetValue(m_mapRegToMAX, pair.Key, 100000),
-                        GetValue(m_mapRegToColoR, pair.Key, (byte)0), GetValue(m_mapRegToColoG, pair.Key, (byte)0), GetValue(m_mapRegToColoB, pair.Key, (byte)0));
+                        GetValue(m_mapRegToColorR, pair.Key, (byte)0), GetValue(m_mapRegToColorG, pair.Key, (byte)0), GetValue(m_mapRegToColorB, pair.Key, (byte)0));
                 }
             }
             dataGridCharts.ItemsSource = m_tableCharts.DefaultView;
@@ -143,9 +143,9 @@ namespace Daldaren
             m_mapRegToOffset.Clear();
             m_mapRegToMIN.Clear();
             m_mapRegToMAX.Clear();
-            m_mapRegToColoR.Clear();
-            m_mapRegToColoG.Clear();
-            m_mapRegToColoB.Clear();
+            m_mapRegToColorR.Clear();
+            m_mapRegToColorG.Clear();
+            m_mapRegToColorB.Clear();
             foreach (DataRowView rowChart in m_tableCharts.DefaultView)
             {
                 Dictionary<uint, string> map = new Dictionary<uint, string>();
@@ -166,9 +166,9 @@ namespace Daldaren
                     m_mapRegToOffset.Add(nKey, (double)rowReg["Offset"]);
                     m_mapRegToMIN.Add(nKey, (int)rowReg["MIN"]);
                     m_mapRegToMAX.Add(nKey, (int)rowReg["MAX"]);
-                    m_mapRegToColoR.Add(nKey, (byte)rowReg["ColorR"]);
-                    m_mapRegToColoG.Add(nKey, (byte)rowReg["ColorG"]);
-                    m_mapRegToColoB.Add(nKey, (byte)rowReg["ColorB"]);
+                    m_mapRegToColorR.Add(nKey, (byte)rowReg["ColorR"]);
+                    m_mapRegToColorG.Add(nKey, (byte)rowReg["ColorG"]);
+                    m_mapRegToColorB.Add(nKey, (byte)rowReg["ColorB"]);
                 }
             }
             DialogResult = true;
