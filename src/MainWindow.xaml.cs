@@ -553,16 +553,16 @@ namespace Daldaren
             try
             {
                 using StreamReader sr = File.OpenText(sFile);
-                char[] tabDelim = new char[] { '\t' };
+                char[] columnDelim = new char[] { '\t' };
                 char[] spaceDelim = new char[] { ' ' };
-                char[] slashDelim = new char[] { '/' };
+                char[] dateDelim = new char[] { '/' };
                 char[] colonDelim = new char[] { ':' };
-                short nHeader = 2;
+                short nColumnValue = 2;
                 if (nTypeFile == 2)
                 {
-                    tabDelim[0] = ';';
-                    slashDelim[0] = '.';
-                    nHeader = 1;
+                    columnDelim[0] = ';';
+                    dateDelim[0] = '.';
+                    nColumnValue = 1;
                 }
                 string[] lineDT = null;
                 bool bContinue = false;
@@ -586,8 +586,8 @@ namespace Daldaren
                         {
                             continue;
                         }
-                        string[] lineTab = sLine.Split(tabDelim);
-                        if (lineTab.Length > 0 && lineTab[0].Trim() == "")
+                        string[] lineColumns = sLine.Split(columnDelim);
+                        if (lineColumns.Length > 0 && lineColumns[0].Trim() == "")
                         {
                             continue;
                         }
@@ -613,9 +613,9 @@ namespace Daldaren
                                 // separator, and column 1 as the value column.
                                 if (nTypeFile != 2 && sLine.IndexOf('\t') < 0)
                                 {
-                                    tabDelim[0] = ';';
-                                    slashDelim[0] = '.';
-                                    nHeader = 1;
+                                    columnDelim[0] = ';';
+                                    dateDelim[0] = '.';
+                                    nColumnValue = 1;
                                     nTypeFile = 2;
                                 }
                                 // This strips one trailing ';' from the time token, so "14:05:33;"
@@ -635,11 +635,11 @@ namespace Daldaren
                         // so the header state is not needed and lineDT is rebuilt for every line.
                         if (nTypeFile != 2)
                         {
-                            if (lineTab.Length < 5)
+                            if (lineColumns.Length < 5)
                             {
                                 continue;
                             }
-                            lineDT = lineTab[4].Split(spaceDelim);
+                            lineDT = lineColumns[4].Split(spaceDelim);
                             bContinue = true;
                         }
                         UInt16 iReg = 0;
@@ -647,11 +647,11 @@ namespace Daldaren
                         int iVal = 0;
                         try
                         {
-                            iReg = (UInt16)Convert.ToInt32(lineTab[0]);
+                            iReg = (UInt16)Convert.ToInt32(lineColumns[0]);
                             // The address column (column 3) is read only for type-1 files that
                             // have more than three columns. Otherwise iAdd stays at 1, so it must
                             // match the Address used when the config keys were built.
-                            iAdd = nTypeFile == 1 && lineTab.Length > 3 ? (UInt16)Convert.ToInt32(lineTab[3]) : iAdd;
+                            iAdd = nTypeFile == 1 && lineColumns.Length > 3 ? (UInt16)Convert.ToInt32(lineColumns[3]) : iAdd;
                         }
                         catch (FormatException e)
                         {
@@ -669,12 +669,12 @@ namespace Daldaren
                             // The raw text is cast to UInt16 or Int16 depending on the register's
                             // Signed flag, so "65535" becomes -1 when signed. An empty cell counts
                             // as 0.
-                            iVal = lineTab[nHeader] == "" ? 0 : (!bSigned ? (UInt16)Convert.ToInt32(lineTab[nHeader]) : (Int16)Convert.ToInt32(lineTab[nHeader]));
+                            iVal = lineColumns[nColumnValue] == "" ? 0 : (!bSigned ? (UInt16)Convert.ToInt32(lineColumns[nColumnValue]) : (Int16)Convert.ToInt32(lineColumns[nColumnValue]));
                             if (!bEnabled)
                             {
                                 continue;
                             }
-                            string[] lineD = lineDT[lineDT.Length - 2].Trim().Split(slashDelim);
+                            string[] lineD = lineDT[lineDT.Length - 2].Trim().Split(dateDelim);
                             string[] lineT = lineDT[lineDT.Length - 1].Trim().Split(colonDelim);
                             DateTime dt = DateTime.Now;
 
@@ -1160,12 +1160,12 @@ namespace Daldaren
                                 {
                                     break;
                                 }
-                                Color color__ = new Color();
-                                color__.R = SetupChart.m_mapRegToColorR[pair.Key];
-                                color__.G = SetupChart.m_mapRegToColorG[pair.Key];
-                                color__.B = SetupChart.m_mapRegToColorB[pair.Key];
-                                color__.A = 0xff;
-                                poly.Stroke = new SolidColorBrush(color__);
+                                Color colorReg = new Color();
+                                colorReg.R = SetupChart.m_mapRegToColorR[pair.Key];
+                                colorReg.G = SetupChart.m_mapRegToColorG[pair.Key];
+                                colorReg.B = SetupChart.m_mapRegToColorB[pair.Key];
+                                colorReg.A = 0xff;
+                                poly.Stroke = new SolidColorBrush(colorReg);
                                 poly.StrokeThickness = 1;
                                 Graph.Children.Add(poly);
 
@@ -1181,7 +1181,7 @@ namespace Daldaren
                                     }
                                 }
                                 poly = new Polyline();
-                                poly.Stroke = new SolidColorBrush(color__);
+                                poly.Stroke = new SolidColorBrush(colorReg);
                                 poly.StrokeThickness = 1;
                                 int ROW_END_WIDTH = 24;
                                 int ROW_END_MARGIN = 20;
@@ -1306,9 +1306,9 @@ namespace Daldaren
             // The scale keeps the capture inside the printable area less a 140-unit margin and
             // never enlarges it. For example, a 1200-wide chart on a 1000-wide page gives 1200 /
             // 860, about 1.40.
-            double iRatio = Math.Max(bounds.Width / Math.Min(m_dPrintWidth - 140, bounds.Width), bounds.Height / Math.Min(m_dPrintHeight - 140, bounds.Height));
-            bounds.Width = bounds.Width / iRatio;
-            bounds.Height = bounds.Height / iRatio;
+            double dRatio = Math.Max(bounds.Width / Math.Min(m_dPrintWidth - 140, bounds.Width), bounds.Height / Math.Min(m_dPrintHeight - 140, bounds.Height));
+            bounds.Width = bounds.Width / dRatio;
+            bounds.Height = bounds.Height / dRatio;
             int nPixelPerInchX = m_printDoc.DefaultPageSettings.PrinterResolution.X;
             int nPixelPerInchY = m_printDoc.DefaultPageSettings.PrinterResolution.Y;
             // The bitmap is sized at printer resolution, so the same 96-dpi bounds give a sharper
@@ -1403,9 +1403,9 @@ namespace Daldaren
         {
             if (graph != null)
             {
-                double iRatio = Math.Max(bounds.Width / Math.Min(m_dPrintWidth - 140, bounds.Width), bounds.Height / Math.Min(m_dPrintHeight - 140, bounds.Height));
-                bounds.Width = bounds.Width / iRatio;
-                bounds.Height = bounds.Height / iRatio;
+                double dRatio = Math.Max(bounds.Width / Math.Min(m_dPrintWidth - 140, bounds.Width), bounds.Height / Math.Min(m_dPrintHeight - 140, bounds.Height));
+                bounds.Width = bounds.Width / dRatio;
+                bounds.Height = bounds.Height / dRatio;
                 System.Windows.Media.Imaging.RenderTargetBitmap rtb = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(bounds.Width * e.Graphics.DpiX / 96.0), (int)(bounds.Height * e.Graphics.DpiY / 96.0), e.Graphics.DpiX, e.Graphics.DpiY, PixelFormats.Pbgra32);
                 DrawingVisual drawingVisual = new DrawingVisual();
                 using (System.Windows.Media.DrawingContext drawingContext = drawingVisual.RenderOpen())
