@@ -352,7 +352,7 @@ namespace Daldaren
                     }
                     if (!SetupChart.m_mapPairAddressRegisterToBitmasks.ContainsKey(pair))
                     {
-                        SetupChart.m_mapPairAddressRegisterToBitmasks.Add(new KeyValuePair<UInt16,UInt16>(0, iReg), listBitmask);
+                        SetupChart.m_mapPairAddressRegisterToBitmasks.Add(pair, listBitmask);
                     }
                     for (int iAttr = 0; nodeReg != null && iAttr < nodeReg.Attributes.Count; iAttr++)
                     {
@@ -506,13 +506,13 @@ namespace Daldaren
                     attr = m_docConfig.CreateAttribute("ColorR");
                     // Register colors have no fallback, so every key in a chart's map needs an
                     // entry in all three color maps.
-                    attr.Value = String.Format("{0}", (byte)SetupChart.m_mapRegToColorR[pair.Key]);
+                    attr.Value = String.Format("{0}", SetupChart.m_mapRegToColorR[pair.Key]);
                     elt.Attributes.Append(attr);
                     attr = m_docConfig.CreateAttribute("ColorG");
-                    attr.Value = String.Format("{0}", (byte)SetupChart.m_mapRegToColorG[pair.Key]);
+                    attr.Value = String.Format("{0}", SetupChart.m_mapRegToColorG[pair.Key]);
                     elt.Attributes.Append(attr);
                     attr = m_docConfig.CreateAttribute("ColorB");
-                    attr.Value = String.Format("{0}", (byte)SetupChart.m_mapRegToColorB[pair.Key]);
+                    attr.Value = String.Format("{0}", SetupChart.m_mapRegToColorB[pair.Key]);
                     elt.Attributes.Append(attr);
                     attr = m_docConfig.CreateAttribute("Bitmask");
                     attr.Value = String.Format("{0}", iBitmask);
@@ -836,7 +836,7 @@ namespace Daldaren
                 color.R = (byte)((byte)SetupChart.m_arChartsColorR[i] - 100) >= 0 ? (byte)((byte)SetupChart.m_arChartsColorR[i] - 100) : (byte)(255 - (byte)SetupChart.m_arChartsColorR[i] - 100);
                 color.G = (byte)((byte)SetupChart.m_arChartsColorG[i] - 100) >= 0 ? (byte)((byte)SetupChart.m_arChartsColorG[i] - 100) : (byte)(255 - (byte)SetupChart.m_arChartsColorG[i] - 100);
                 color.B = (byte)((byte)SetupChart.m_arChartsColorB[i] - 100) >= 0 ? (byte)((byte)SetupChart.m_arChartsColorB[i] - 100) : (byte)(255 - (byte)SetupChart.m_arChartsColorB[i] - 100);
-                color.A = (byte)255;
+                color.A = 255;
 
                 CheckBox checkBox = new CheckBox();
                 checkBox.IsEnabled = SetupChart.m_arCharts.Count > 1;
@@ -880,7 +880,7 @@ namespace Daldaren
                     Canvas.SetTop(rectangle, iTop);
                     Canvas.SetLeft(rectangle, iLeft);
                     Color rectColor = new Color();
-                    rectColor.A = (byte)255;
+                    rectColor.A = 255;
                     rectColor.R = (byte)SetupChart.m_arChartsColorR[i];
                     rectColor.G = (byte)SetupChart.m_arChartsColorG[i];
                     rectColor.B = (byte)SetupChart.m_arChartsColorB[i];
@@ -1313,7 +1313,7 @@ namespace Daldaren
             int nPixelPerInchY = m_printDoc.DefaultPageSettings.PrinterResolution.Y;
             // The bitmap is sized at printer resolution, so the same 96-dpi bounds give a sharper
             // image. For example, 600 dpi makes it 6.25 times larger in each dimension.
-            System.Windows.Media.Imaging.RenderTargetBitmap rtb = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(bounds.Width * nPixelPerInchX / 96.0), (int)(bounds.Height * nPixelPerInchY / 96.0), (double)nPixelPerInchX, (double)nPixelPerInchY, PixelFormats.Pbgra32);
+            System.Windows.Media.Imaging.RenderTargetBitmap rtb = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(bounds.Width * nPixelPerInchX / 96.0), (int)(bounds.Height * nPixelPerInchY / 96.0), nPixelPerInchX, nPixelPerInchY, PixelFormats.Pbgra32);
             DrawingVisual drawingVisual = new DrawingVisual();
             using (System.Windows.Media.DrawingContext drawingContext = drawingVisual.RenderOpen())
             {
@@ -1346,7 +1346,7 @@ namespace Daldaren
                 // print title
                 System.Drawing.Font drawFont = new System.Drawing.Font("Calibri", 16, System.Drawing.FontStyle.Bold | System.Drawing.FontStyle.Underline);
                 System.Drawing.SolidBrush drawBrush = new System.Drawing.SolidBrush(System.Drawing.Color.Black);
-                m_pointPrint = new System.Drawing.PointF((int)e.PageBounds.Width / 2 - e.Graphics.MeasureString(m_sTitleOrg, drawFont).Width / 2, (int)e.PageBounds.Top + e.Graphics.MeasureString(m_sTitleOrg, drawFont).Height * 1.5f);
+                m_pointPrint = new System.Drawing.PointF(e.PageBounds.Width / 2 - e.Graphics.MeasureString(m_sTitleOrg, drawFont).Width / 2, e.PageBounds.Top + e.Graphics.MeasureString(m_sTitleOrg, drawFont).Height * 1.5f);
                 e.Graphics.DrawString(m_sTitleOrg, drawFont, drawBrush, m_pointPrint);
                 // print time/date range
                 m_pointPrint.X = 60;
@@ -1374,7 +1374,7 @@ namespace Daldaren
             }
             else if (m_nIndexPrintCharts < m_listGraphs.Count)
             {
-                m_pointPrint = new System.Drawing.PointF((int)e.PageBounds.Width / 2, (int)e.PageBounds.Top);
+                m_pointPrint = new System.Drawing.PointF(e.PageBounds.Width / 2, e.PageBounds.Top);
                 m_pointPrint.Y += 25;
 
                 for (short iGraph = 0; m_nIndexPrintCharts < m_listGraphsBound.Count && (iGraph == 0 || m_pointPrint.Y + (float)(m_listGraphsBound[m_nIndexPrintCharts].Height + 10) < e.PageBounds.Bottom - 25); iGraph++)
