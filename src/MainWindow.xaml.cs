@@ -942,8 +942,6 @@ namespace Daldaren
                                 continue;
                             }
                             bEntries = true;
-                            listV = m_mapRegToVal[pair.Key];
-                            listT = m_mapRegToTime[pair.Key];
                             for (int iRec = 0; iRec < listV.Count && iRec < listT.Count; iRec++)
                             {
                                 if (listT[iRec] < dtStart || listT[iRec] > dtEnd)
@@ -1115,8 +1113,6 @@ namespace Daldaren
                                     continue;
                                 }
                                 bEntriesVisible = true;
-                                listV = m_mapRegToVal[pair.Key];
-                                listT = m_mapRegToTime[pair.Key];
                                 poly = new Polyline();
                                 double dMinReg = 100000, dMaxReg = -100000;
                                 // The first point of each series is always drawn, because its time
@@ -1321,16 +1317,13 @@ namespace Daldaren
                 drawingContext.DrawRectangle(visualBrush, null, new Rect(new Point(), bounds.Size));
             }
             rtb.Render(drawingVisual);
-            Image image = new Image();
-            image.Source = rtb;
-            System.Drawing.Image imageChart = null;
             // The stream is left open: GDI+ reads the image from it lazily until the page handler
             // has drawn and disposed it.
             MemoryStream outStream = new MemoryStream();
             System.Windows.Media.Imaging.BitmapEncoder enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
-            enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create((System.Windows.Media.Imaging.BitmapSource)image.Source));
+            enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rtb));
             enc.Save(outStream);
-            imageChart = System.Drawing.Image.FromStream(outStream);
+            System.Drawing.Image imageChart = System.Drawing.Image.FromStream(outStream);
             m_listGraphs.Add(imageChart);
             m_listGraphsBound.Add(bounds);
         }
@@ -1414,12 +1407,10 @@ namespace Daldaren
                     drawingContext.DrawRectangle(visualBrush, null, new Rect(new Point(), bounds.Size));
                 }
                 rtb.Render(drawingVisual);
-                Image image = new Image();
-                image.Source = rtb;
                 using (MemoryStream outStream = new MemoryStream())
                 {
                     System.Windows.Media.Imaging.BitmapEncoder enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
-                    enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create((System.Windows.Media.Imaging.BitmapSource)image.Source));
+                    enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(rtb));
                     enc.Save(outStream);
                     imageChart = System.Drawing.Image.FromStream(outStream);
                 }
@@ -1577,8 +1568,6 @@ namespace Daldaren
                                 {
                                     continue;
                                 }
-                                listV = m_mapRegToVal[pair.Key];
-                                listT = m_mapRegToTime[pair.Key];
                                 for (int iRec = 0; iRec < listV.Count && iRec < listT.Count; iRec++)
                                 {
                                     if (listT[iRec] < dtStart || listT[iRec] > dtEnd)
