@@ -96,12 +96,11 @@ namespace Daldaren
                 if (args[i] == "-arg2")
                 {
                     int iArg = i + 1;
-                    while (iArg < args.Length)
+                    if (iArg < args.Length)
                     {
                         // Only the first argument after -arg2 is checked. The Trace box is turned
                         // on only for "trace", compared without regard to case.
                         checkBoxTrace.IsChecked = (args[iArg].ToLower() == "trace");
-                        break;
                     }
                 }
             }
@@ -124,12 +123,11 @@ namespace Daldaren
                 if (args[i] == "-arg4")
                 {
                     int iArg = i + 1;
-                    while (iArg < args.Length)
+                    if (iArg < args.Length)
                     {
                         // The value after -arg4 is the file type (1 for the tab-separated text
                         // format, 2 for ';'). It must be 0 or more for the start-up load to run.
                         m_nTypeFileStart = Convert.ToInt16(args[iArg]);
-                        break;
                     }
                 }
             }
